@@ -23,7 +23,7 @@ internal static class Starter
 
     private static int Main(string[] args)
     {
-        Console.Title = "Hydra Endu Manager - Telemetrie";
+        Console.Title = AppName + " - Telemetrie";
         string home = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Hydra-Endu-Manager");
@@ -55,7 +55,7 @@ internal static class Starter
                 {
                     CreateShortcut(exe, home);
                     Console.WriteLine("Installiert in " + home);
-                    Console.WriteLine("Auf dem Desktop liegt jetzt das Symbol \"Hydra Endu Manager\".");
+                    Console.WriteLine("Auf dem Desktop liegt jetzt das Symbol \"" + AppName + "\".");
                     Console.WriteLine();
                 }
 
